@@ -33,6 +33,11 @@ namespace demo
         /// </summary>
         private System.ComponentModel.Container components = null;
 
+		/// <summary>
+		/// Lives as long as the form, so its log grows across runs.
+		/// </summary>
+		private IHTTPAnalyzerStandAlone httpAnalyzer = null;
+
 		public MainForm()
 		{
 			//
@@ -470,6 +475,19 @@ namespace demo
 			// full log for the next run.
 			AddLogLine("Total text/html file received:          " + httpAnalyzer.Log.FilteredCount);
 			httpAnalyzer.ClearFilter();
+		}
+
+		private void RunDemoButton_Click(object sender, EventArgs e)
+		{
+			if (httpAnalyzer == null)
+			{
+				httpAnalyzer = new HTTPAnalyzerStandAlone();
+				httpAnalyzer.OnNewEntry += new NewEntryEventHandler(LogOnNewEntry);
+				httpAnalyzer.OnUpdateEntry += new UpdateEntryEventHandler(LogOnUpdateEntry);
+				httpAnalyzer.Start();
+			}
+			httpAnalyzer.Visible = HTTPAnalyzerVisiblecbx.Checked;
+			MakeAndLogHTTPTraffic(httpAnalyzer);
 		}
 
 		private void MainForm_Load(object sender, EventArgs e)
