@@ -187,9 +187,11 @@ namespace HTTPAnalyzerStd
 			{
 				if (OnUpdateEntry != null)
 					OnUpdateEntry(entry);
-				string line = Describe(entry);
 				if (window != null)
+				{
+					string line = Describe(entry);
 					window.BeginInvoke((MethodInvoker)delegate { entryList.Items.Add(line); });
+				}
 			}
 			stream.Write(response, 0, response.Length);
 		}
@@ -226,20 +228,21 @@ namespace HTTPAnalyzerStd
 
 			using (response)
 			{
-				MemoryStream content = new MemoryStream();
-				response.GetResponseStream().CopyTo(content);
+				MemoryStream received = new MemoryStream();
+				response.GetResponseStream().CopyTo(received);
+				byte[] content = received.ToArray();
 				entry.HTTPStatusCode = (int)response.StatusCode;
 				entry.Result = entry.HTTPStatusCode.ToString();
 				entry.Status = String.Format("{0} {1}", entry.HTTPStatusCode, response.StatusDescription);
 				entry.ResponseHeaders = response.Headers;
-				entry.SavedByCompression = DecodedLength(content.ToArray(), response.Headers["Content-Encoding"]) - content.Length;
+				entry.SavedByCompression = DecodedLength(content, response.Headers["Content-Encoding"]) - content.Length;
 
 				StringBuilder answer = new StringBuilder(String.Format("HTTP/1.1 {0}\r\n", entry.Status));
 				foreach (string name in new[] { "Content-Type", "Content-Encoding" })
 					if (response.Headers[name] != null)
 						answer.AppendFormat("{0}: {1}\r\n", name, response.Headers[name]);
 				answer.AppendFormat("Content-Length: {0}\r\nConnection: close\r\n\r\n", content.Length);
-				return Encoding.ASCII.GetBytes(answer.ToString()).Concat(content.ToArray()).ToArray();
+				return Encoding.ASCII.GetBytes(answer.ToString()).Concat(content).ToArray();
 			}
 		}
 
