@@ -260,9 +260,8 @@ namespace demo
 					// request headers are fixed once the stream is opened.
 					httpRequest.ContentLength = sendBytes.Length;
 		  
-					Stream postStream = httpRequest.GetRequestStream();
-					postStream.Write(sendBytes, 0, sendBytes.Length);
-					postStream.Close();
+					using (Stream postStream = httpRequest.GetRequestStream())
+						postStream.Write(sendBytes, 0, sendBytes.Length);
 				}
 
 				HttpWebResponse httpResponse = (HttpWebResponse) httpRequest.GetResponse();
@@ -271,6 +270,11 @@ namespace demo
 				// until the 10 second timeout.
 				httpResponse.Close();
 				return true;
+			}
+			catch (WebException e) when (e.Response != null)
+			{
+				e.Response.Close();
+				return false;
 			}
 			catch
 			{
